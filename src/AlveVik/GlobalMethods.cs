@@ -618,6 +618,15 @@ namespace AlveVik{
         }
     }
 
+    public enum InstallType
+    {
+        WebView2,
+        EdgeChromiumBeta,
+        EdgeChromiumDev,
+        EdgeChromiumCanary,
+        NotInstalled
+    }
+
     public class WindowConfig
     {
         public int X { get; set; }
