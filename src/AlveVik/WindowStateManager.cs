@@ -48,7 +48,7 @@ namespace AlveVik
             _screenScalingFactors = new Dictionary<string, ScalingFactors>();
         }
 
-        public void StoreWindowState(string key, Window window)
+        public WindowConfig StoreWindowState(string key, Window window)
         {
             // When the window is maximized, RestoreBounds supplies the normal-state rectangle so
             // that a later restore gets a usable size; the casts truncate all four values to int.
@@ -61,6 +61,12 @@ namespace AlveVik
                 Maximized = window.WindowState == WindowState.Maximized
             };
 
+            _cachedConfigs[key] = config;
+            return config;
+        }
+
+        public void LoadWindowState(string key, WindowConfig config)
+        {
             _cachedConfigs[key] = config;
         }
 
