@@ -558,6 +558,7 @@ namespace AlveVik
                 // Setup WebView2 events and configuration
                 WV.CoreWebView2.WebResourceRequested += CoreWebView2_WebResourceRequested;
                 WV.CoreWebView2.NavigationCompleted += CoreWebView2_NavigationCompleted;
+                WV.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested;
 
                 // Configure WebView2 settings
                 WV.CoreWebView2.Settings.UserAgent = AppGlobals.GetUserAgent();
@@ -575,6 +576,7 @@ namespace AlveVik
                     WV.CoreWebView2.AddHostObjectToScript("powerMgr", new PowerMgr());
                     WV.CoreWebView2.AddHostObjectToScript("contextMenu", new global::ipcHandlers.NativeContextMenu());
                     WV.CoreWebView2.AddHostObjectToScript("contextMenuWinForms", new global::ipcHandlers.NativeContextMenuWinForms());
+                    WV.CoreWebView2.AddHostObjectToScript("fetch", new global::ipcHandlers.Fetch());
 
                     // GSMTC Integration
                     try
@@ -713,6 +715,26 @@ namespace AlveVik
             catch (Exception)
             {
                 // If CoreWebView2 isn't initialized
+            }
+        }
+
+        /// <summary>
+        /// Open Apple sign-in windows in the sign-in dialog. WebView2 does not allow a modal window
+        /// inside its event handler, so the dialog is shown right after it, and the deferral keeps
+        /// the request alive until the dialog is done
+        /// </summary>
+        private static void CoreWebView2_NewWindowRequested(object sender, CoreWebView2NewWindowRequestedEventArgs e)
+        {
+            string host = new Uri(e.Uri).Host;
+            if (host == "apple.com" || host.EndsWith(".apple.com"))
+            {
+                e.Handled = true;
+                var deferral = e.GetDeferral();
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    new Dialogs.AppleSignIn(e).ShowDialog();
+                    deferral.Complete();
+                }));
             }
         }
 
