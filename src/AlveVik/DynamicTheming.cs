@@ -22,6 +22,7 @@ namespace AlveVik
 
                 var color = Color.FromRgb(255, 255, 255);
                 System.Windows.Application.Current.Resources["ContextMenuBackgroundBrush"] = new SolidColorBrush(color);
+                System.Windows.Application.Current.Resources["ContextMenuForegroundBrush"] = new SolidColorBrush(Color.FromRgb(0, 0, 0));
             }
             else
             {
@@ -29,6 +30,7 @@ namespace AlveVik
 
                 var color = Color.FromRgb(25, 25, 25);
                 System.Windows.Application.Current.Resources["ContextMenuBackgroundBrush"] = new SolidColorBrush(color);
+                System.Windows.Application.Current.Resources["ContextMenuForegroundBrush"] = new SolidColorBrush(Color.FromRgb(255, 255, 255));
             }
         }
     }

@@ -85,12 +85,12 @@ public class NativeContextMenuWinForms
     }
 
     // Create a menu item for the context menu
-    public WinFormToolStripMenuItem CreateMenuItem(CiderContextMenuItem item, TaskCompletionSource<string> promise)
+    public ToolStripItem CreateMenuItem(CiderContextMenuItem item, TaskCompletionSource<string> promise)
     {
         if (item.type == "separator")
         {
             // Handle separator item
-            var separatorItem = new WinFormToolStripMenuItem { Text = "-" }; // Separator item
+            var separatorItem = new ToolStripSeparator();
             return separatorItem;
         }
         else
