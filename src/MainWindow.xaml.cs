@@ -25,10 +25,11 @@ namespace AlveVik
             }
             DummyHost.Child = DummyControl;
 
-            var config = File.Exists(AppGlobals.WindowStatePath)
-                ? JsonConvert.DeserializeObject<WindowConfig>(File.ReadAllText(AppGlobals.WindowStatePath))
-                : new WindowConfig();
-            WindowStateManager.Instance.LoadWindowState(WindowStateKey, config);
+            // With nothing saved yet, RestoreWindowState centres the window on the primary screen.
+            if (File.Exists(AppGlobals.WindowStatePath))
+            {
+                WindowStateManager.Instance.LoadWindowState(WindowStateKey, JsonConvert.DeserializeObject<WindowConfig>(File.ReadAllText(AppGlobals.WindowStatePath)));
+            }
             WindowStateManager.Instance.RestoreWindowState(WindowStateKey, this);
 
             // Runtime checks, downloads and load failures are shown until the page is ready.
