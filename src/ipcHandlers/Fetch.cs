@@ -1,9 +1,9 @@
 /*
  * COM-visible HTTP helper that lets the web view's script make authenticated GET requests through
  * the host. Callers set the two tokens with SetTokens and then call Get, which blocks on an async
- * loop that makes up to three attempts. Get packs the outcome into a FetchResponse rather than
- * throwing. All instances share one static HttpClient, so its default headers apply to every
- * request.
+ * loop, run on the thread pool, that makes up to three attempts. Get packs the outcome into a
+ * FetchResponse rather than throwing. All instances share one static HttpClient, so its default
+ * headers apply to every request.
  */
 using System;
 using System.Net.Http;
@@ -40,10 +40,10 @@ namespace ipcHandlers
             public bool Success { get; set; }
         }
 
-        public Fetch()
+        static Fetch()
         {
-            // Adding to the default headers of the shared client makes every request from every
-            // Fetch instance carry this fixed User-Agent and the JSON Accept header.
+            // Adding to the default headers of the shared client, once, makes every request from
+            // every Fetch instance carry this fixed User-Agent and the JSON Accept header.
             client.DefaultRequestHeaders.UserAgent.ParseAdd("AppleMusicDesktop/1.0.0 (com.apple.AppleMusicDesktop; build:1; iOS 13.4.0) Alamofire/4.9.1");
             client.DefaultRequestHeaders.Accept.ParseAdd("application/json");
         }
@@ -59,10 +59,11 @@ namespace ipcHandlers
             try
             {
                 // Blocks the caller until the whole retry loop finishes, which can include three
-                // seconds of backoff delay. Exceptions other than HttpRequestException, such as a
-                // timeout's cancellation, land in the catch below, which always reports one
-                // attempt.
-                return GetAsyncWithRetry(url).GetAwaiter().GetResult();
+                // seconds of backoff delay. The loop runs on the thread pool, since its awaits
+                // would otherwise wait for the caller's (UI) thread that is blocked here.
+                // Exceptions other than HttpRequestException, such as a timeout's cancellation,
+                // land in the catch below, which always reports one attempt.
+                return Task.Run(() => GetAsyncWithRetry(url)).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using AlveVik;
 using AlveVik.State;
@@ -15,8 +16,17 @@ namespace AlveVik.Tests
     public class FetchTests
     {
         /// <summary>
+        /// The web view calls host objects on the UI thread, which is busy inside Get and so runs
+        /// nothing posted to it meanwhile.
+        /// </summary>
+        private class BusyUiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state) { }
+        }
+
+        /// <summary>
         /// Answers each request on 127.0.0.1 with the next status in turn, and records the two
-        /// tokens each request carried.
+        /// tokens each request carried. Get is called as from the UI thread.
         /// </summary>
         private static (Fetch.FetchResponse Response, List<string[]> Tokens) GetAgainst(params int[] statuses)
         {
@@ -45,7 +55,15 @@ namespace AlveVik.Tests
             {
                 var fetch = new Fetch();
                 fetch.SetTokens("user-token", "dev-token");
-                return (fetch.Get($"http://127.0.0.1:{port}/v1/me/library"), tokens);
+                Fetch.FetchResponse response = null;
+                var uiThread = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new BusyUiContext());
+                    response = fetch.Get($"http://127.0.0.1:{port}/v1/me/library");
+                }) { IsBackground = true };
+                uiThread.Start();
+                Assert.True(uiThread.Join(TimeSpan.FromSeconds(30)), "Get never returned");
+                return (response, tokens);
             }
             finally
             {
