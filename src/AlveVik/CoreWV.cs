@@ -462,9 +462,8 @@ namespace AlveVik
         {
             string[] defaultFlags = new string[]
             {
+               // The page's API requests are cross-origin; their headers are set in WebResourceRequested
                "--disable-web-security",
-               "--disable-site-isolation-trials",
-               "--allow-file-access-from-files",
                "--js-flags=--expose-gc,--max-old-space-size=2048,--optimize-for-size",
                "--autoplay-policy=no-user-gesture-required",
                "--exclusive-mode-audio",
@@ -478,7 +477,6 @@ namespace AlveVik
                "--disable-background-network-throttling",
                "--enable-quic",
                "--max-connections-per-host=100",
-               "--host-resolver-rules=MAP * ~NOTFOUND , EXCLUDE 127.0.0.1",
                "--disable-network-throttling",
                "--disk-cache-size=104857600",
                "--enable-parallel-downloading",

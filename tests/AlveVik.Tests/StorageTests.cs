@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using AlveVik;
 using ipcHandlers;
@@ -61,11 +62,15 @@ namespace AlveVik.Tests
             Assert.Equal("null", io.readFileUserData("missing.json"));
         }
 
+        /// <summary>
+        /// The options are read once per process, so this is the one test that reads them.
+        /// </summary>
         [Fact]
         public void ResettingTheRuntimeStatusClearsTheSavedFlagAndKeepsTheAppsKeys()
         {
             File.WriteAllText(AppGlobals.SpaConfigPath,
-                "{\"theme\":\"dark\",\"ClientOptions\":{\"WebView2RuntimeTainted\":true,\"EnableGSMTC\":true,\"WebView2RuntimeFlags\":null}}");
+                "{\"theme\":\"dark\",\"ClientOptions\":{\"WebView2RuntimeTainted\":true,\"EnableGSMTC\":true,\"WebView2RuntimeFlags\":null," +
+                "\"UseProxy\":true,\"ProxyServer\":\"http://127.0.0.1:8888\"}}");
 
             Assert.True(AppConfig.ClientOptions.WebView2RuntimeTainted);
             Assert.True(AppConfig.ClientOptions.UseEvergreenRuntime);
@@ -77,6 +82,12 @@ namespace AlveVik.Tests
             Assert.Equal("dark", (string)saved["theme"]);
             Assert.False((bool)saved["ClientOptions"]["WebView2RuntimeTainted"]);
             Assert.True((bool)saved["ClientOptions"]["EnableGSMTC"]);
+
+            // The browser the web view starts reaches remote hosts and goes through the proxy.
+            var flags = (string)typeof(CoreWV).GetMethod("GetRuntimeFlags", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            Assert.Contains("--proxy-server=http://127.0.0.1:8888", flags);
+            Assert.DoesNotContain("--host-resolver-rules", flags);
+            Assert.DoesNotContain("--allow-file-access-from-files", flags);
         }
 
         [Fact]
