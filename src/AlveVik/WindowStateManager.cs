@@ -50,14 +50,15 @@ namespace AlveVik
 
         public WindowConfig StoreWindowState(string key, Window window)
         {
-            // When the window is maximized, RestoreBounds supplies the normal-state rectangle so
-            // that a later restore gets a usable size; the casts truncate all four values to int.
+            // When the window is maximized or minimized, RestoreBounds supplies the normal-state
+            // rectangle so that a later restore gets a usable size; the casts truncate all four
+            // values to int.
             var config = new WindowConfig()
             {
-                Width = (int)(window.WindowState == WindowState.Maximized ? window.RestoreBounds.Width : window.ActualWidth),
-                Height = (int)(window.WindowState == WindowState.Maximized ? window.RestoreBounds.Height : window.ActualHeight),
-                X = (int)(window.WindowState == WindowState.Maximized ? window.RestoreBounds.Left : window.Left),
-                Y = (int)(window.WindowState == WindowState.Maximized ? window.RestoreBounds.Top : window.Top),
+                Width = (int)(window.WindowState != WindowState.Normal ? window.RestoreBounds.Width : window.ActualWidth),
+                Height = (int)(window.WindowState != WindowState.Normal ? window.RestoreBounds.Height : window.ActualHeight),
+                X = (int)(window.WindowState != WindowState.Normal ? window.RestoreBounds.Left : window.Left),
+                Y = (int)(window.WindowState != WindowState.Normal ? window.RestoreBounds.Top : window.Top),
                 Maximized = window.WindowState == WindowState.Maximized
             };
 
@@ -124,7 +125,12 @@ namespace AlveVik
 
             foreach (var screen in Forms.Screen.AllScreens)
             {
-                var intersection = Rectangle.Intersect(windowBounds, screen.WorkingArea);
+                // The saved bounds are in WPF units, so each working area is scaled as in
+                // RestoreWindowState before they are compared.
+                var factors = GetScalingFactors(screen);
+                var workingArea = screen.WorkingArea;
+                var scaledArea = new Rectangle((int)(workingArea.Left * factors.X), (int)(workingArea.Top * factors.Y), (int)(workingArea.Width * factors.X), (int)(workingArea.Height * factors.Y));
+                var intersection = Rectangle.Intersect(windowBounds, scaledArea);
                 if (!intersection.IsEmpty)
                 {
                     int area = intersection.Width * intersection.Height;
