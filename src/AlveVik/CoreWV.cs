@@ -719,7 +719,7 @@ namespace AlveVik
         /// <summary>
         /// Open Apple sign-in windows in the sign-in dialog. WebView2 does not allow a modal window
         /// inside its event handler, so the dialog is shown right after it, and the deferral keeps
-        /// the request alive until the dialog is done
+        /// the request alive until the dialog has set its web view as the new window
         /// </summary>
         private static void CoreWebView2_NewWindowRequested(object sender, CoreWebView2NewWindowRequestedEventArgs e)
         {
@@ -730,8 +730,7 @@ namespace AlveVik
                 var deferral = e.GetDeferral();
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    new Dialogs.AppleSignIn(e).ShowDialog();
-                    deferral.Complete();
+                    new Dialogs.AppleSignIn(e) { wvDeferral = deferral }.ShowDialog();
                 }));
             }
         }

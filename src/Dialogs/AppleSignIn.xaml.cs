@@ -11,6 +11,7 @@ namespace Dialogs
     public partial class AppleSignIn : Window
     {
         public CoreWebView2NewWindowRequestedEventArgs wvArgs;
+        public CoreWebView2Deferral wvDeferral;
         public CoreWebView2 WV;
 
         public enum SignInResult { Yes, No, Cancel, Nothing };
@@ -35,9 +36,9 @@ namespace Dialogs
             await webView.EnsureCoreWebView2Async(CoreWV.env);
             webView.CoreWebView2.WindowCloseRequested += CoreWebView2_WindowCloseRequested;
             webView.CoreWebView2.NavigationCompleted += CoreWebView2_NavigationCompleted;
-            webView.CoreWebView2InitializationCompleted += delegate {
-                args.NewWindow = webView.CoreWebView2;
-            };
+            // The popup joins its opener only if NewWindow is set before the request's deferral ends
+            args.NewWindow = webView.CoreWebView2;
+            wvDeferral?.Complete();
             webView.CoreWebView2.Navigate(args.Uri);
         }
 
