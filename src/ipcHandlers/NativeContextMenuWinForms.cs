@@ -60,14 +60,17 @@ public class NativeContextMenuWinForms
             ReturnResult(result);
         });
 
-        menu.LostFocus += (sender, e) =>
+        // Closed comes for every way the menu ends, before a clicked item's Click, so the menu is
+        // settled and released only once that has run
+        menu.Closed += (sender, e) => menu.BeginInvoke(() =>
         {
             menu.Close();
             if (!promise.Task.IsCompleted)
             {
                 promise.SetResult("cancelled");
             }
-        };
+            menu.Dispose();
+        });
     }
 
     // Create the root context menu and add child items
