@@ -163,7 +163,7 @@ namespace AlveVik
                         // GetProcessById throws when the process has already exited; such
                         // processes and those that refuse the changes are skipped, so the count
                         // can be lower than the number reported.
-                        var p = Process.GetProcessById(process.ProcessId);
+                        using var p = Process.GetProcessById(process.ProcessId);
                         SetProcessEfficiencyMode(p);
                         _managedProcessIds.Add(process.ProcessId);
                     }
@@ -216,7 +216,7 @@ namespace AlveVik
                 {
                     try
                     {
-                        var p = Process.GetProcessById(process.ProcessId);
+                        using var p = Process.GetProcessById(process.ProcessId);
                         ResetProcessEfficiencyMode(p);
                     }
                     catch (Exception)

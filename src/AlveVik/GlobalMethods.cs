@@ -397,12 +397,12 @@ namespace AlveVik{
                 try
                 {
                     process.Kill();
-                    throw new Exception($"Extraction process timed out after {timeoutMs/1000/60} minutes");
                 }
                 catch (Exception ex)
                 {
                     throw new Exception($"Extraction process hung and could not be terminated: {ex.Message}");
                 }
+                throw new Exception($"Extraction process timed out after {timeoutMs/1000/60} minutes");
             }
             
             int exitCode = process.ExitCode;
@@ -662,7 +662,7 @@ namespace AlveVik{
             IntPtr hwnd = new WindowInteropHelper(window).Handle;
             var currentStyle = GetWindowLong(hwnd, GWL_STYLE);
             SetWindowLong(hwnd, GWL_STYLE, currentStyle & ~WS_SYSMENU);
-            SetWindowLong(hwnd, GWL_STYLE, currentStyle & ~0xC00000);
+            SetWindowLong(hwnd, GWL_STYLE, currentStyle & ~WS_SYSMENU & ~0xC00000);
         }
     }
 }

@@ -146,7 +146,7 @@ public class NativeContextMenu
             using var ms = new MemoryStream(bytes);
             
             // Create high-quality bitmap source with DPI awareness
-            var bitmap = new System.Drawing.Bitmap(ms);
+            using var bitmap = new System.Drawing.Bitmap(ms);
             var handle = bitmap.GetHbitmap();
             
             try
