@@ -38,7 +38,7 @@ namespace Dialogs
             webView.CoreWebView2.NavigationCompleted += CoreWebView2_NavigationCompleted;
             // The popup joins its opener only if NewWindow is set before the request's deferral ends
             args.NewWindow = webView.CoreWebView2;
-            wvDeferral?.Complete();
+            wvDeferral.Complete();
             webView.CoreWebView2.Navigate(args.Uri);
         }
 
