@@ -19,7 +19,7 @@ namespace AlveVik
 
         public static MainWindow mainWindow;
 
-        // The launch flags map every other host to not-found and keep this one off the proxy.
+        // The launch flags keep this host off the proxy.
         public static string HostURL = "http://127.0.0.1:10767/";
 
         public static bool IsWindows11()
