@@ -37,10 +37,6 @@ namespace AlveVik
         /// </summary>
         public static async void InitWV()
         {
-            if (AppConfig.ClientOptions.RuntimeTestingMode)
-            {
-                DEBUG_SIMULATE_RUNTIME_FAILURE = true;
-            }
             DEBUG_SIMULATE_RUNTIME_FAILURE = AppConfig.ClientOptions.RuntimeTestingMode;
 
             // Set up WebView2 user data folder
