@@ -23,7 +23,7 @@ namespace AlveVik
         public static bool DEBUG_SIMULATE_RUNTIME_FAILURE = false;
 
         // GSMTC Integration
-        public static ipcHandlers.GSMTCController gsmtcController;
+        public static GSMTCController gsmtcController;
 
 
         // Progress event for splash screen updates
@@ -563,21 +563,21 @@ namespace AlveVik
                     WV.CoreWebView2.AddHostObjectToScript("eventForwarder", eventForwarder);
                     WV.CoreWebView2.AddHostObjectToScript("appIPC", appIpc);
                     WV.CoreWebView2.AddHostObjectToScript("dncResources", dncResources);
-                    WV.CoreWebView2.AddHostObjectToScript("agentHelper", new global::ipcHandlers.CAgent());
-                    WV.CoreWebView2.AddHostObjectToScript("appIO", new global::ipcHandlers.AppIO());
+                    WV.CoreWebView2.AddHostObjectToScript("agentHelper", new CAgent());
+                    WV.CoreWebView2.AddHostObjectToScript("appIO", new AppIO());
                     WV.CoreWebView2.AddHostObjectToScript("windowControls", windowControlHandler);
                     WV.CoreWebView2.AddHostObjectToScript("playbackState", AppState.playbackState);
                     WV.CoreWebView2.AddHostObjectToScript("powerMgr", new PowerMgr());
-                    WV.CoreWebView2.AddHostObjectToScript("contextMenu", new global::ipcHandlers.NativeContextMenu());
-                    WV.CoreWebView2.AddHostObjectToScript("contextMenuWinForms", new global::ipcHandlers.NativeContextMenuWinForms());
-                    WV.CoreWebView2.AddHostObjectToScript("fetch", new global::ipcHandlers.Fetch());
+                    WV.CoreWebView2.AddHostObjectToScript("contextMenu", new NativeContextMenu());
+                    WV.CoreWebView2.AddHostObjectToScript("contextMenuWinForms", new NativeContextMenuWinForms());
+                    WV.CoreWebView2.AddHostObjectToScript("fetch", new Fetch());
 
                     // GSMTC Integration
                     try
                     {
                         if (AppConfig.ClientOptions?.EnableGSMTC ?? false)
                         {
-                            gsmtcController = new ipcHandlers.GSMTCController();
+                            gsmtcController = new GSMTCController();
                             WV.CoreWebView2.AddHostObjectToScript("gsmtcController", gsmtcController);
                         }
                     }
