@@ -736,8 +736,6 @@ namespace AlveVik
         /// </summary>
         private static void CoreWebView2_WebResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs e)
         {
-            var content = e.Request.Content;
-            var url = e.Request.Uri.ToString();
             // Set CORS headers
             e.Request.Headers.SetHeader("DNT", "1");
             e.Request.Headers.SetHeader("authority", "amp-api.music.apple.com");
