@@ -27,12 +27,6 @@ using System.Collections.Concurrent;
 
 namespace AlveVik
 {
-    using System;
-    using System.Diagnostics;
-    using System.Linq;
-    using System.Runtime.InteropServices;
-    using System.Collections.Generic;
-
     /// <summary>
     /// The auto-dual class interface with COM visibility lets COM callers reach the public members
     /// and fields directly.
