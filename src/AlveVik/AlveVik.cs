@@ -117,8 +117,7 @@ namespace AlveVik
         {
             // Each call asks CoreWV.WV's environment again, so processes started or ended since
             // the last call are reflected.
-            var mainApp = CoreWV.WV;
-            return mainApp.CoreWebView2.Environment.GetProcessInfos();
+            return CoreWV.WV.CoreWebView2.Environment.GetProcessInfos();
         }
 
         public string GetEfficiencyMode()

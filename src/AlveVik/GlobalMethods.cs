@@ -131,7 +131,7 @@ namespace AlveVik{
         {
             try
             {
-                 var version = CoreWebView2Environment.GetAvailableBrowserVersionString();
+                 CoreWebView2Environment.GetAvailableBrowserVersionString();
                  return true;
             }
             catch (Exception)
@@ -418,7 +418,6 @@ namespace AlveVik{
             var directories = Directory.GetDirectories(outputDir, "Microsoft.WebView2.FixedVersion*");
             if (!directories.Any())
             {
-                var foundDirs = Directory.GetDirectories(outputDir);
                 throw new Exception($"Extraction completed but no WebView2 runtime folder was found in {outputDir}");
             }
         }

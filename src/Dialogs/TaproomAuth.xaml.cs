@@ -22,7 +22,7 @@ namespace Dialogs
 
         private async void GetWebView2Button_Click(object? sender, RoutedEventArgs e)
         {
-            bool support = await Launcher.LaunchUriAsync(new Uri(@"https://go.microsoft.com/fwlink/p/?LinkId=2124703"));
+            await Launcher.LaunchUriAsync(new Uri(@"https://go.microsoft.com/fwlink/p/?LinkId=2124703"));
             Environment.Exit(0);
         }
 

@@ -243,8 +243,7 @@ public class NativeContextMenu
     public bool HasIconInCache(string icon) 
     {
         string key = Wpf.Ui.Appearance.ApplicationThemeManager.GetAppTheme() == ApplicationTheme.Dark ? $"{icon}:white" : $"{icon}:black";
-        var result = IconCache.ContainsKey(key);
-        return result;
+        return IconCache.ContainsKey(key);
     }
 
     public Image GetIconFromCache(string icon)
@@ -304,8 +303,7 @@ public class NativeContextMenu
 
         promise.Task.ContinueWith(task =>
         {
-            var result = task.Result;
-            ReturnResult(result);
+            ReturnResult(task.Result);
         });
     }
 

@@ -56,8 +56,7 @@ public class NativeContextMenuWinForms
         // Handle the result when the task completes
         promise.Task.ContinueWith(task =>
         {
-            var result = task.Result;
-            ReturnResult(result);
+            ReturnResult(task.Result);
         });
 
         // Closed comes for every way the menu ends, before a clicked item's Click, so the menu is
@@ -93,8 +92,7 @@ public class NativeContextMenuWinForms
         if (item.type == "separator")
         {
             // Handle separator item
-            var separatorItem = new ToolStripSeparator();
-            return separatorItem;
+            return new ToolStripSeparator();
         }
         else
         {
