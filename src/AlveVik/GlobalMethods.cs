@@ -603,14 +603,13 @@ namespace AlveVik{
         {
             get
             {
-                string authString = Version;
-                if (authString.Contains("dev"))
+                if (Version.Contains("dev"))
                     return InstallType.EdgeChromiumDev;
-                if (authString.Contains("beta"))
+                if (Version.Contains("beta"))
                     return InstallType.EdgeChromiumBeta;
-                if (authString.Contains("canary"))
+                if (Version.Contains("canary"))
                     return InstallType.EdgeChromiumCanary;
-                if (!string.IsNullOrEmpty(authString))
+                if (!string.IsNullOrEmpty(Version))
                     return InstallType.WebView2;
                 return InstallType.NotInstalled;
             }
