@@ -242,13 +242,13 @@ public class NativeContextMenu
 
     public bool HasIconInCache(string icon) 
     {
-        string key = Wpf.Ui.Appearance.ApplicationThemeManager.GetAppTheme() == ApplicationTheme.Dark ? $"{icon}:white" : $"{icon}:black";
+        string key = ApplicationThemeManager.GetAppTheme() == ApplicationTheme.Dark ? $"{icon}:white" : $"{icon}:black";
         return IconCache.ContainsKey(key);
     }
 
     public Image GetIconFromCache(string icon)
     {
-        string key = Wpf.Ui.Appearance.ApplicationThemeManager.GetAppTheme() == ApplicationTheme.Dark ? $"{icon}:white" : $"{icon}:black";
+        string key = ApplicationThemeManager.GetAppTheme() == ApplicationTheme.Dark ? $"{icon}:white" : $"{icon}:black";
 
         if (IconCache.ContainsKey(key))
         {
